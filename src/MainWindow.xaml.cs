@@ -79,7 +79,7 @@ namespace SelnoFen
 
         private const bool RecarregarNoticiasAoSalvar = false;
 
-        private const bool EventosEnabled = false;
+        private const bool EventosEnabled = true;
 
 
         private static readonly string ip = "play-server.example";
@@ -128,6 +128,8 @@ namespace SelnoFen
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            if (EventosEnabled)
+                await new EventosManager(EventContainer, eventsUrl).InicializarAsync();
         }
 
         /// <summary>
