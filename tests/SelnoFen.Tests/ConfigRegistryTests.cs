@@ -1,6 +1,7 @@
 /*
  * Runs ConfigRegistry against the current user's registry; under Mono that registry is kept in
- * files, so these tests work on Linux too. The tests share one key, so they stay in one class, where xunit runs them one at a time.
+ * files, so these tests work on Linux too. The tests share one key, so they stay in one class,
+ * where xunit runs them one at a time.
  */
 using Xunit;
 
