@@ -256,7 +256,7 @@ namespace SelnoFen
                 // Runs only after all other files are up to date. A launcher exe that differs from
                 // update.json means the updater must replace it, so Play is never enabled on this
                 // path.
-                if (mainExeInfo != null && !await VerifyChecksumAsync(mainExeInfo.name, mainExeInfo.checksum))
+                if (mainExeInfo != null && !await VerifyChecksumAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, mainExeInfo.name), mainExeInfo.checksum))
                 {
                     if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelnoFen_Updater.exe")))
                     {
@@ -498,8 +498,10 @@ namespace SelnoFen
                             bool success = result.AsyncWaitHandle.WaitOne(timeout);
                             sw.Stop();
 
-                            // EndConnect throws when the connection failed or is still pending
-                            // after the timeout; either case counts as offline.
+                            // EndConnect throws when the connection failed; an attempt still
+                            // pending after the timeout is closed first, so EndConnect throws
+                            // instead of waiting. Either case counts as offline.
+                            if (!success) client.Close();
                             try { client.EndConnect(result); } catch { success = false; }
 
                             result.AsyncWaitHandle.Close();
