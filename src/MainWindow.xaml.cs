@@ -256,7 +256,7 @@ namespace SelnoFen
                 // Runs only after all other files are up to date. A launcher exe that differs from
                 // update.json means the updater must replace it, so Play is never enabled on this
                 // path.
-                if (mainExeInfo != null && !await VerifyChecksumAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, mainExeInfo.name), mainExeInfo.checksum))
+                if (mainExeInfo != null && !await VerifyChecksumAsync(Path.Combine(pastaBase, mainExeInfo.name), mainExeInfo.checksum))
                 {
                     if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelnoFen_Updater.exe")))
                     {
