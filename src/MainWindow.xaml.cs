@@ -136,7 +136,7 @@ namespace SelnoFen
         /// true se o corpo parece JSON (começa com '[' ou '{').
         /// Usado pela checagem de update e pelo fetch de notícias.
         /// </summary>
-        private static bool ParecesJson(string conteudo)
+        private static bool PareceJson(string conteudo)
         {
             // Only a light check of the first non-blank character, made before deserializing. For
             // example "  <html>" gives false and " {\"files\":[]}" gives true. It does not prove
@@ -347,12 +347,12 @@ namespace SelnoFen
 
                     // Se vier HTML em vez de JSON (ex.: página de manutenção com
                     // status 200), não tenta deserializar.
-                    if (!ParecesJson(json))
+                    if (!PareceJson(json))
                         return null;
 
                     try
                     {
-                        // Deserializes a body that passed ParecesJson. A JSON array, or a shape
+                        // Deserializes a body that passed PareceJson. A JSON array, or a shape
                         // that does not match UpdateInfo, ends up here and returns null instead of
                         // throwing.
                         return JsonConvert.DeserializeObject<UpdateInfo>(json);
@@ -585,7 +585,7 @@ namespace SelnoFen
 
                 // Endpoint pode devolver HTML de erro com HTTP 200.
                 // Nesse caso não deixamos o Json.NET derrubar o método.
-                if (!ParecesJson(json))
+                if (!PareceJson(json))
                     return new List<Noticia>();
 
                 try
