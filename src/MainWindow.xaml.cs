@@ -193,7 +193,7 @@ namespace SelnoFen
                     // Hashing runs on pool threads through VerifyChecksumAsync, and all files are
                     // hashed at once. A missing file skips the hash and always counts as needing a
                     // download.
-                    string localPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file.name);
+                    string localPath = Path.Combine(pastaBase, file.name);
 
                     bool needsDownload = !File.Exists(localPath);
 
@@ -258,9 +258,9 @@ namespace SelnoFen
                 // path.
                 if (mainExeInfo != null && !await VerifyChecksumAsync(Path.Combine(pastaBase, mainExeInfo.name), mainExeInfo.checksum))
                 {
-                    if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelnoFen_Updater.exe")))
+                    if (!File.Exists(Path.Combine(pastaBase, "SelnoFen_Updater.exe")))
                     {
-                        await DownloadFileWithProgress(BaseUrl + "SelnoFen_Updater.exe", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelnoFen_Updater.exe"));
+                        await DownloadFileWithProgress(BaseUrl + "SelnoFen_Updater.exe", Path.Combine(pastaBase, "SelnoFen_Updater.exe"));
                     }
 
                     // Shutdown follows right away so the running launcher exe is released and the
