@@ -98,8 +98,8 @@ namespace SelnoFen
         private const string HostNoticias = "play-server.example";
 
         /// <summary>
-        /// Checked by Grid_MouseLeftButtonDown; while false, clicking the background does not move
-        /// the window.
+        /// Checked by RootCanvas_MouseLeftButtonDown; while false, clicking the background does not
+        /// move the window.
         /// </summary>
         public bool DragEnabled { get; set; } = true;
 
@@ -756,7 +756,7 @@ namespace SelnoFen
             Mouse.OverrideCursor = null;
         }
 
-        private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void RootCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // DragMove is allowed only while the left button is down, so the state is checked
             // before calling it.
