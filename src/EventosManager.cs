@@ -93,10 +93,10 @@ namespace SelnoFen
         }
 
         // Paleta Medieval Dark
-        private static readonly FontFamily FontCinzel = new FontFamily("Lucida Console, Consolas, Courier New");
-        private static readonly FontFamily FontRajdhani = new FontFamily("Lucida Console, Consolas, Courier New");
-        private static readonly Color GoldPrimary = (Color)ColorConverter.ConvertFromString("#C6C6C6");
-        private static readonly Color GoldDark = (Color)ColorConverter.ConvertFromString("#8A8A8A");
+        private static readonly FontFamily FontAlert = new FontFamily("Lucida Console, Consolas, Courier New");
+        private static readonly FontFamily FontText = new FontFamily("Lucida Console, Consolas, Courier New");
+        private static readonly Color GrayPrimary = (Color)ColorConverter.ConvertFromString("#C6C6C6");
+        private static readonly Color GrayDark = (Color)ColorConverter.ConvertFromString("#8A8A8A");
         private static readonly Color UrgentColor = (Color)ColorConverter.ConvertFromString("#FF4444");
         private static readonly Color UrgentGlow = (Color)ColorConverter.ConvertFromString("#FF2222");
 
@@ -146,7 +146,7 @@ namespace SelnoFen
                 ? Color.FromArgb(180, 220, 60, 60)
                 : Color.FromArgb(90, 178, 178, 178);
 
-            Color accentColor = isUrgent ? UrgentColor : GoldDark;
+            Color accentColor = isUrgent ? UrgentColor : GrayDark;
 
             var card = new Border
             {
@@ -191,7 +191,7 @@ namespace SelnoFen
             var txtNome = new TextBlock
             {
                 Text = nome,
-                FontFamily = FontRajdhani,
+                FontFamily = FontText,
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(isUrgent
@@ -223,7 +223,7 @@ namespace SelnoFen
             var txtTimer = new TextBlock
             {
                 Text = FormatRemainingTime(diffSeconds),
-                FontFamily = FontRajdhani,
+                FontFamily = FontText,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = new SolidColorBrush(isUrgent
@@ -244,7 +244,7 @@ namespace SelnoFen
                 var alert = new TextBlock
                 {
                     Text = "!",
-                    FontFamily = FontCinzel,
+                    FontFamily = FontAlert,
                     FontSize = 11,
                     FontWeight = FontWeights.Bold,
                     Foreground = new SolidColorBrush(UrgentColor),
